@@ -148,7 +148,7 @@ namespace WellaRio
                     for (int i = 0; i < gate_count; i++)
                     {
                         var result_1 = await comm.GetGateConfig(Device.ActualMacAddress, i, 1000);
-                        if (result_1.Item1 != CommResult.SUCCESS)
+                        if (result_1.Item1 != CommResult.Success)
                         {
                             ErrorMessage("Failed get device information");
                             return;
@@ -159,7 +159,7 @@ namespace WellaRio
 
                     //FETCH ROUTE TABLE
                     var result_2 = await comm.GetRouteTable(Device.ActualMacAddress, 1000);
-                    if (result_2.Item1 != CommResult.SUCCESS)
+                    if (result_2.Item1 != CommResult.Success)
                     {
                         ErrorMessage("Failed get device information");
                         return;
@@ -169,7 +169,7 @@ namespace WellaRio
                         Device.RouteTableList.Add(result_2.Item2[i]);
 
                     //SET VIEW
-                    SystemOptionV.DataContext = Device.SystemInfo;
+                    SystemOptionV.DataContext = Device;
                     for (int i = 0; i < gate_count; i++)
                         GateOptionV[i].DataContext = Device.GateList[i];
                     for (int i = gate_count; i < GATE_MAX; i++)
@@ -194,7 +194,7 @@ namespace WellaRio
                 return;
             }
 
-            if (await comm.SetSystemInfo(Device.SystemInfo, Device.ActualMacAddress, 1000) != CommResult.SUCCESS)
+            if (await comm.SetSystemInfo(Device.SystemInfo, Device.ActualMacAddress, 1000) != CommResult.Success)
             {
                 ErrorMessage(fail_msg);
                 return;
@@ -210,20 +210,20 @@ namespace WellaRio
 
             for (int i = 0; i < Device.GateList.Length; i++)
             {
-                if (await comm.SetGateConfig(Device.GateList[i], Device.ActualMacAddress, i, 1000) != CommResult.SUCCESS)
+                if (await comm.SetGateConfig(Device.GateList[i], Device.ActualMacAddress, i, 1000) != CommResult.Success)
                 {
                     ErrorMessage(fail_msg);
                     return;
                 }
             }
 
-            if (await comm.SetRouteTable(Device.RouteTableList.ToList<RouteTable>(), Device.ActualMacAddress, 1000) != CommResult.SUCCESS)
+            if (await comm.SetRouteTable(Device.RouteTableList.ToList<RouteTable>(), Device.ActualMacAddress, 1000) != CommResult.Success)
             {
                 ErrorMessage(fail_msg);
                 return;
             }
 
-            if (await comm.SaveAndReset(Device.ActualMacAddress) != CommResult.SUCCESS)
+            if (await comm.SaveAndReset(Device.ActualMacAddress) != CommResult.Success)
             {
                 ErrorMessage(fail_msg);
                 return;
@@ -289,19 +289,19 @@ namespace WellaRio
                 return;  //file header model check fail
             }
 
-            if ((await comm.ReadyFirmwareUpdate(Device.ActualMacAddress, firm_data.Length, 1000)) != CommResult.SUCCESS)
+            if ((await comm.ReadyFirmwareUpdate(Device.ActualMacAddress, firm_data.Length, 1000)) != CommResult.Success)
             {
                 ErrorMessage("Failed firmware update [1]");
                 return;
             }
 
-            if ((await comm.SendFirmwareData(Device.ActualMacAddress, firm_data, 1000)) != CommResult.SUCCESS)
+            if ((await comm.SendFirmwareData(Device.ActualMacAddress, firm_data, 1000)) != CommResult.Success)
             {
                 ErrorMessage("Failed firmware update [2]");
                 return;
             }
 
-            if ((await comm.FinishFirmwareUpdate(Device.ActualMacAddress, firm_data, 3000)) != CommResult.SUCCESS)
+            if ((await comm.FinishFirmwareUpdate(Device.ActualMacAddress, firm_data, 3000)) != CommResult.Success)
             {
                 ErrorMessage("Failed firmware update [3]");
                 return;
@@ -396,7 +396,7 @@ namespace WellaRio
                 if (status_monitoring && Device != null)
                 {
                     var result = await comm.GetDeviceStatus(Device.ActualMacAddress, 1000);
-                    if (result.Item1 == CommResult.SUCCESS)
+                    if (result.Item1 == CommResult.Success)
                         StatusV.DataContext = result.Item2;
                     else
                     {
