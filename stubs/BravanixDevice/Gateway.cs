@@ -84,7 +84,6 @@ namespace BravanixDevice
 				byte[] frame;
 				
 				try { frame = udp.Receive(ref peer); }
-				catch (SocketException e) when (e.SocketErrorCode == SocketError.ConnectionReset) { continue; }
 				catch { return; }
 				
 				try
@@ -140,69 +139,66 @@ namespace BravanixDevice
 		
 		private byte[] Execute(byte cmd, byte[] data)
 		{
-			lock (system)
+			switch (cmd)
 			{
-				switch (cmd)
+				case 0x05: // reset
+				case 0x08: // save and reset
+					return new byte[0];
+				
+				case 0x10: // get system
+					return system;
+				
+				case 0x11: // get gate
+					return gates[data[0]];
+				
+				case 0x12: // get route
+					return routes;
+				
+				case 0x1A: // get status
 				{
-					case 0x05: // reset
-					case 0x08: // save and reset
-						return new byte[0];
-					
-					case 0x10: // get system
-						return (byte[])system.Clone();
-					
-					case 0x11: // get gate
-						return (byte[])gates[data[0]].Clone();
-					
-					case 0x12: // get route
-						return (byte[])routes.Clone();
-					
-					case 0x1A: // get status
-					{
-						byte[] status = new byte[4 + 1 + 19 + 20 + 24 * gate_count];
-						BitConverter.GetBytes((uint)lifetime.Elapsed.TotalSeconds).CopyTo(status, 0);
-						status[4] = (byte)gate_count;
-						Array.Copy(system, OFFSET_MAC, status, 5, 19); // MAC, DHCP, IP, mask, gateway
-						return status;
-					}
-					
-					case 0x20: // set system: uint version + system record, of which description and network apply
-						Array.Copy(data, 4 + OFFSET_DESCRIPTION, system, OFFSET_DESCRIPTION, 64);
-						Array.Copy(data, 4 + OFFSET_DHCP, system, OFFSET_DHCP, 13);
-						return new byte[] { 0x00 };
-					
-					case 0x21: // set gate
-						if (data[0] >= gate_count)
-							return new byte[] { 0x01 };
-						Array.Copy(data, 1, gates[data[0]], 0, GATE_SIZE);
-						return new byte[] { 0x00 };
-					
-					case 0x22: // set route
-						routes = data.Take(1 + data[0] * ROUTE_SIZE).ToArray();
-						return new byte[0];
-					
-					case 0x30: // ready firmware
-						firmware = new byte[BitConverter.ToUInt32(data, 0)];
-						firmware_received = 0;
-						return new byte[0];
-					
-					case 0x31: // firmware block
-					{
-						int size = BitConverter.ToUInt16(data, 4);
-						Array.Copy(data, 6, firmware, BitConverter.ToUInt32(data, 0), size);
-						firmware_received += size;
-						return new byte[0];
-					}
-					
-					case 0x32: // finish firmware
-					{
-						bool valid = BitConverter.ToUInt32(data, 0) == firmware.Length && firmware_received == firmware.Length &&
-							BitConverter.ToUInt16(data, 4) == (ushort)firmware.Sum(x => x);
-						return new byte[] { (byte)(valid ? 0x00 : 0x01) };
-					}
+					byte[] status = new byte[4 + 1 + 19 + 20 + 24 * gate_count];
+					BitConverter.GetBytes((uint)lifetime.Elapsed.TotalSeconds).CopyTo(status, 0);
+					status[4] = (byte)gate_count;
+					Array.Copy(system, OFFSET_MAC, status, 5, 19); // MAC, DHCP, IP, mask, gateway
+					return status;
+				}
+				
+				case 0x20: // set system: uint version + system record, of which description and network apply
+					Array.Copy(data, 4 + OFFSET_DESCRIPTION, system, OFFSET_DESCRIPTION, 64);
+					Array.Copy(data, 4 + OFFSET_DHCP, system, OFFSET_DHCP, 13);
+					return new byte[] { 0x00 };
+				
+				case 0x21: // set gate
+					if (data[0] >= gate_count)
+						return new byte[] { 0x01 };
+					Array.Copy(data, 1, gates[data[0]], 0, GATE_SIZE);
+					return new byte[] { 0x00 };
+				
+				case 0x22: // set route
+					routes = data.Take(1 + data[0] * ROUTE_SIZE).ToArray();
+					return new byte[0];
+				
+				case 0x30: // ready firmware
+					firmware = new byte[BitConverter.ToUInt32(data, 0)];
+					firmware_received = 0;
+					return new byte[0];
+				
+				case 0x31: // firmware block
+				{
+					int size = BitConverter.ToUInt16(data, 4);
+					Array.Copy(data, 6, firmware, BitConverter.ToUInt32(data, 0), size);
+					firmware_received += size;
+					return new byte[0];
+				}
+				
+				case 0x32: // finish firmware
+				{
+					bool valid = BitConverter.ToUInt32(data, 0) == firmware.Length && firmware_received == firmware.Length &&
+						BitConverter.ToUInt16(data, 4) == (ushort)firmware.Sum(x => x);
+					return new byte[] { (byte)(valid ? 0x00 : 0x01) };
 				}
 			}
-			
+		
 			return null;
 		}
 	}

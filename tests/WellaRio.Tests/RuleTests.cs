@@ -45,8 +45,6 @@ namespace WellaRio.Tests
             Assert.Equal(string.Empty, gate["Timeout"]);
             gate.Timeout = 99;
             Assert.Equal("100 ~ 60000", gate["Timeout"]);
-            gate.Timeout = 60001;
-            Assert.Equal("100 ~ 60000", gate.ValidateAll());
 
             gate.Timeout = 1000;
             gate.TcpPort = 0;

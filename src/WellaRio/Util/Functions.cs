@@ -56,7 +56,7 @@ namespace WellaRio.Util
 
         public static void AddEucKr(this byte[] data, ref int offset, int size, string text)
         {
-            byte[] bytes = EucKrEncoding.GetBytes(text ?? string.Empty);
+            byte[] bytes = EucKrEncoding.GetBytes(text);
             Array.Clear(data, offset, size);
             Array.Copy(bytes, 0, data, offset, Math.Min(bytes.Length, size));
             offset += size;
