@@ -150,6 +150,7 @@ namespace WellaRio
                         var result_1 = await comm.GetGateConfig(Device.ActualMacAddress, i, 1000);
                         if (result_1.Item1 != CommResult.Success)
                         {
+                            Device = null;
                             ErrorMessage("Failed get device information");
                             return;
                         }
@@ -161,6 +162,7 @@ namespace WellaRio
                     var result_2 = await comm.GetRouteTable(Device.ActualMacAddress, 1000);
                     if (result_2.Item1 != CommResult.Success)
                     {
+                        Device = null;
                         ErrorMessage("Failed get device information");
                         return;
                     }
