@@ -144,7 +144,7 @@ namespace WellaRio.Comm
 			packet[length++] = STX1;
 			packet[length++] = STX2;
 
-			int packet_length = 5 + 1 + 2 + data_length; // srcType(1) + cmd(1) + macAddr(6) + data
+			int packet_length = 1 + 1 + MAC_ADDRESS_SIZE + data_length; // srcType(1) + cmd(1) + macAddr(6) + data
 
 			packet[length++] = (byte)(packet_length & 0xFF);
 			packet[length++] = (byte)((packet_length >> 8) & 0xFF);
@@ -154,7 +154,7 @@ namespace WellaRio.Comm
 			if (mac != null)
 			{
 				Array.Copy(mac, 0, packet, length, MAC_ADDRESS_SIZE);
-				length += 6;
+				length += MAC_ADDRESS_SIZE;
 			}
 			else
 			{
@@ -386,7 +386,7 @@ namespace WellaRio.Comm
 					
 					if (config.SystemInfo.Parse(payload, 0))
 					{
-						Array.Copy(mac, config.ActualMacAddress, 6);
+						Array.Copy(mac, config.ActualMacAddress, MAC_ADDRESS_SIZE);
 						config.ActualIpAddress = RecentPeerAddress;
 						
 						device_list.Add(config);
