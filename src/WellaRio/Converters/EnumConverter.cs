@@ -23,7 +23,7 @@ namespace WellaRio.Converters
         {
             var val = parameter as string;
 
-            if ((bool)(!((bool)value))) return Binding.DoNothing;
+            if (!(bool)value) return Binding.DoNothing;
             if (val == null) return Binding.DoNothing;
 
             return Enum.Parse(targetType, val);

@@ -156,7 +156,7 @@ namespace WellaRio.Device
                 GatewayAddress = new System.Net.IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
                 offset += 20;
 
-                GateStatus = new System.Collections.Generic.List<GateStatus>();
+                GateStatus = new List<GateStatus>();
                 for (int i = 0; i < GateCount; i++)
                 {
                     var status = new GateStatus();

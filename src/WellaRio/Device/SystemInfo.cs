@@ -154,9 +154,9 @@ namespace WellaRio.Device
                 MacAddress = data.MacToString(offset); offset += 6;
 
                 DhcpEnable = (data[offset++] != 0);
-                IpAddress = new System.Net.IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
-                SubnetMask = new System.Net.IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
-                GatewayAddress = new System.Net.IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
+                IpAddress = new IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
+                SubnetMask = new IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
+                GatewayAddress = new IPAddress(data.Skip(offset).Take(4).Reverse().ToArray()).ToString(); offset += 4;
                 offset += 40;
 
                 return true;

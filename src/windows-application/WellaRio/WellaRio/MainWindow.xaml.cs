@@ -202,7 +202,7 @@ namespace WellaRio
                 return;
             }
 
-            byte[] system_info_mac = System.Net.NetworkInformation.PhysicalAddress.Parse(
+            byte[] system_info_mac = PhysicalAddress.Parse(
                     Device.SystemInfo.MacAddress.Replace(":", "").Replace("-", "").ToUpper()).GetAddressBytes();
 
             if (!Device.ActualMacAddress.SequenceEqual(system_info_mac))
@@ -219,7 +219,7 @@ namespace WellaRio
                 }
             }
 
-            if (await comm.SetRouteTable(Device.RouteTableList.ToList<RouteTable>(), Device.ActualMacAddress, 1000) != CommResult.Success)
+            if (await comm.SetRouteTable(Device.RouteTableList.ToList(), Device.ActualMacAddress, 1000) != CommResult.Success)
             {
                 ErrorMessage(fail_msg);
                 return;
