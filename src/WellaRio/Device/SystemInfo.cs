@@ -167,26 +167,26 @@ namespace WellaRio.Device
         public byte[] ToBytes()
         {
             byte[] data = new byte[4096];
-            int offSet = 0;
+            int offset = 0;
             try
             {
                 Array.Clear(data, 0, data.Length);
 
-                offSet = 0;
-                offSet += 3; // ignore count and verion
-                data.AddEucKr(ref offSet, MAX_DESCRIPTION, Description);
-                offSet += MAX_SERIAL_NUMBER; // ignore serial number
+                offset = 0;
+                offset += 3; // ignore count and verion
+                data.AddEucKr(ref offset, MAX_DESCRIPTION, Description);
+                offset += MAX_SERIAL_NUMBER; // ignore serial number
 
-                offSet += 6; // ignore mac address
+                offset += 6; // ignore mac address
 
-                data[offSet++] = (byte)(DhcpEnable ? 1 : 0);
-                (IPAddress.Parse(IpAddress).GetAddressBytes().Reverse().ToArray()).CopyTo(data, offSet); offSet += 4;
-                (IPAddress.Parse(SubnetMask).GetAddressBytes().Reverse().ToArray()).CopyTo(data, offSet); offSet += 4;
-                (IPAddress.Parse(GatewayAddress).GetAddressBytes().Reverse().ToArray()).CopyTo(data, offSet); offSet += 4;
-                offSet += 40;
+                data[offset++] = (byte)(DhcpEnable ? 1 : 0);
+                (IPAddress.Parse(IpAddress).GetAddressBytes().Reverse().ToArray()).CopyTo(data, offset); offset += 4;
+                (IPAddress.Parse(SubnetMask).GetAddressBytes().Reverse().ToArray()).CopyTo(data, offset); offset += 4;
+                (IPAddress.Parse(GatewayAddress).GetAddressBytes().Reverse().ToArray()).CopyTo(data, offset); offset += 4;
+                offset += 40;
 
                 // return
-                return data.Take(offSet).ToArray();
+                return data.Take(offset).ToArray();
             }
             catch { }
             return null;

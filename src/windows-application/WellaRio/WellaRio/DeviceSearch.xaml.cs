@@ -104,13 +104,13 @@ namespace WellaRio
                 if (nic.OperationalStatus != OperationalStatus.Up)
                     continue;
 
-                foreach (var mask in nic.GetIPProperties().UnicastAddresses)
+                foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
                 {
-                    var addr = mask.Address;
+                    var addr = unicast.Address;
                     if (addr.AddressFamily != AddressFamily.InterNetwork)
                         continue;
 
-                    if (addr.GetAddressBytes().Length != mask.IPv4Mask.GetAddressBytes().Length)
+                    if (addr.GetAddressBytes().Length != unicast.IPv4Mask.GetAddressBytes().Length)
                         continue;
 
                     BindingIpList.Add(string.Format("{0}", addr));

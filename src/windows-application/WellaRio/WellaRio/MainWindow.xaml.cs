@@ -147,28 +147,28 @@ namespace WellaRio
                     Device.GateList = new GateConfig[gate_count];
                     for (int i = 0; i < gate_count; i++)
                     {
-                        var result_1 = await comm.GetGateConfig(Device.ActualMacAddress, i, 1000);
-                        if (result_1.Item1 != CommResult.Success)
+                        var gate_result = await comm.GetGateConfig(Device.ActualMacAddress, i, 1000);
+                        if (gate_result.Item1 != CommResult.Success)
                         {
                             Device = null;
                             ErrorMessage("Failed get device information");
                             return;
                         }
-                        Device.GateList[i] = result_1.Item2;
+                        Device.GateList[i] = gate_result.Item2;
                         Device.GateList[i].Parent = Device;
                     }
 
                     //FETCH ROUTE TABLE
-                    var result_2 = await comm.GetRouteTable(Device.ActualMacAddress, 1000);
-                    if (result_2.Item1 != CommResult.Success)
+                    var route_result = await comm.GetRouteTable(Device.ActualMacAddress, 1000);
+                    if (route_result.Item1 != CommResult.Success)
                     {
                         Device = null;
                         ErrorMessage("Failed get device information");
                         return;
                     }
                     Device.RouteTableList = new ObservableCollection<RouteTable>();
-                    for (int i = 0; i < result_2.Item2.Count; i++)
-                        Device.RouteTableList.Add(result_2.Item2[i]);
+                    for (int i = 0; i < route_result.Item2.Count; i++)
+                        Device.RouteTableList.Add(route_result.Item2[i]);
 
                     //SET VIEW
                     SystemOptionV.DataContext = Device;
