@@ -102,7 +102,7 @@ namespace WellaRio.Device
         public GateConfig() { }
 
         /// <summary>
-        /// Converte bytes en propiedades
+        /// Converts bytes into properties
         /// </summary>
         public bool Parse(byte[] data, int offset)
         {
@@ -127,7 +127,7 @@ namespace WellaRio.Device
         }
 
         /// <summary>
-        /// Convierte propiedades en bytes
+        /// Converts properties into bytes
         /// </summary>
         public byte[] ToBytes()
         {

@@ -173,7 +173,7 @@ namespace WellaRio.Device
                 Array.Clear(data, 0, data.Length);
 
                 offset = 0;
-                offset += 3; // ignore count and verion
+                offset += 3; // ignore count and version
                 data.AddEucKr(ref offset, MAX_DESCRIPTION, Description);
                 offset += MAX_SERIAL_NUMBER; // ignore serial number
 
