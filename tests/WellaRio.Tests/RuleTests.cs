@@ -5,7 +5,7 @@ using Xunit;
 namespace WellaRio.Tests
 {
     /// <summary>
-    /// The validation rules that the edit and save jobs rest on
+    /// The validation rules that editing and saving rest on
     /// </summary>
     public class RuleTests
     {

@@ -13,14 +13,14 @@ using Xunit;
 namespace WellaRio.Tests
 {
     /// <summary>
-    /// Each job as MainWindow joins it, against the device stand-in on the loopback address
+    /// Each task of the program as MainWindow calls DeviceInterface for it, against the device stand-in on the loopback address
     /// </summary>
-    public class JobTests : IDisposable
+    public class DeviceInterfaceTests : IDisposable
     {
         private readonly Gateway gateway = new Gateway(IPAddress.Loopback, 0, 4);
         private readonly DeviceInterface comm;
 
-        public JobTests()
+        public DeviceInterfaceTests()
         {
             gateway.Start();
             comm = new DeviceInterface(gateway.Port) { SearchType = SearchType.Unicast, BindingAddress = "127.0.0.1", TargetAddress = "127.0.0.1" };
