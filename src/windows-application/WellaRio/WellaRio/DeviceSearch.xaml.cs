@@ -163,13 +163,13 @@ namespace WellaRio
 
             if (SearchType == SearchType.Broadcast)
             {
-                comm.SearchType = Comm.Types.SearchType.Broadcast;
+                comm.SearchType = SearchType.Broadcast;
                 comm.BindingAddress = SelectedBindingIp;
                 comm.TargetAddress = IPAddress.Broadcast.ToString();
             }
             else if (SearchType == SearchType.Unicast)
             {
-                comm.SearchType = Comm.Types.SearchType.Unicast;
+                comm.SearchType = SearchType.Unicast;
                 comm.BindingAddress = SelectedBindingIp;
                 comm.TargetAddress = SearchIp;
             }
